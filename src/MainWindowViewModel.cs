@@ -34,6 +34,8 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
     public bool AllowLaunch
     {
+        get => this.allowLaunch;
+
         set
         {
             this.allowLaunch = value;
