@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net.Http;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using SyleLio.Data;
@@ -46,5 +48,25 @@ public partial class MainWindow : Window
         ViewModel.AllowLaunch = true;
         ViewModel.MainWindowStateLogin = false;
         ViewModel.MainWindowStateLaunch = true;
+    }
+
+    private async void Launch_Click(object? sender, RoutedEventArgs e)
+    {
+        ViewModel.AllowLaunch = false;
+        ViewModel.LaunchProgress = "Launching app";
+
+        try
+        {
+            // The app's path comes from the setting MELMETO_APP.
+            using var app = Process.Start(Environment.GetEnvironmentVariable("MELMETO_APP") ?? string.Empty)!;
+            Program.DualFileEndpoint?.Send(JsonSerializer.Serialize(user!, AppJsonSerializerContext.Default.User));
+            await app.WaitForExitAsync();
+        }
+        catch (Exception ex)
+        {
+            ViewModel.LaunchProgress = ex.Message;
+        }
+
+        ViewModel.AllowLaunch = true;
     }
 }

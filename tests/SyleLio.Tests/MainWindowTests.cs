@@ -55,4 +55,36 @@ public class MainWindowTests
         Assert.True(window.FindControl<Button>("SignInButton")!.IsEnabled);
         Assert.True(viewModel.MainWindowStateLogin);
     }
+
+    [AvaloniaFact]
+    public async Task Launch_starts_the_app_and_allows_launch_again_when_it_exits()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var app = Path.Combine(folder, "app");
+        File.WriteAllText(app, $"#!/bin/sh\necho started > '{folder}/mark'\n");
+        File.SetUnixFileMode(app, (UnixFileMode)0b111_000_000);
+        Environment.SetEnvironmentVariable("MELMETO_APP", app);
+        var viewModel = new MainWindowViewModel { AllowLaunch = true, MainWindowStateLogin = false, MainWindowStateLaunch = true };
+        var window = Open(viewModel);
+
+        Click(window, "LaunchButton");
+
+        await Until(() => viewModel.AllowLaunch);
+        Assert.Equal("started\n", File.ReadAllText(Path.Combine(folder, "mark")));
+        Assert.Equal("Launching app", viewModel.LaunchProgress);
+    }
+
+    [AvaloniaFact]
+    public async Task Launch_of_a_missing_app_shows_the_error_and_allows_launch_again()
+    {
+        Environment.SetEnvironmentVariable("MELMETO_APP", "/nonexistent/melmeto");
+        var viewModel = new MainWindowViewModel { AllowLaunch = true, MainWindowStateLogin = false, MainWindowStateLaunch = true };
+        var window = Open(viewModel);
+
+        Click(window, "LaunchButton");
+
+        await Until(() => viewModel.AllowLaunch);
+        Assert.Contains("/nonexistent/melmeto", viewModel.LaunchProgress);
+        Assert.True(window.FindControl<Button>("LaunchButton")!.IsEnabled);
+    }
 }
