@@ -1,3 +1,4 @@
+using System.Text;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
@@ -15,7 +16,21 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
+            var mainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
+            desktop.MainWindow = mainWindow;
+
+            // A later start asks this instance, the channel's holder, to show itself.
+            if (Program.DualFileEndpoint is { } endpoint)
+            {
+                endpoint.MessageReceived += message =>
+                {
+                    if (Encoding.UTF8.GetString(message) == "Show")
+                    {
+                        mainWindow.Show();
+                        mainWindow.Activate();
+                    }
+                };
+            }
         }
 
         base.OnFrameworkInitializationCompleted();

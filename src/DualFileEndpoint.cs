@@ -51,8 +51,8 @@ public class DualFileEndpoint : IDisposable
 	/// </summary>
 	public bool TryInitialize()
 	{
-		// Deletion fails when another process holds a file open without delete sharing, as the
-		// holder's streams are opened. On that failure this process becomes a sender only.
+		// Deletion is refused while another process holds a file open, as the holder keeps its
+		// streams open. On that refusal this process becomes a sender only.
 		if (!TryDelete(_incomingPath) || !TryDelete(_outgoingPath))
 		{
 			// At least one of the channel files could not be deleted. We
@@ -95,6 +95,9 @@ public class DualFileEndpoint : IDisposable
 		{
 			if (File.Exists(path))
 			{
+				// On Linux a file held open can still be deleted, so it is first opened without
+				// sharing: that fails on every platform while another process holds it open.
+				using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) { }
 				File.Delete(path);
 			}
 			return true;

@@ -25,7 +25,7 @@ public class BrowserLoginTests
             listener.Stop();
 
             var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(TestFiles.Root, "stubs", "portal.py"));
+            start.ArgumentList.Add(Path.Combine(TestSupport.Root, "stubs", "portal.py"));
             start.ArgumentList.Add("--port");
             start.ArgumentList.Add(port.ToString());
             foreach (var argument in account)

@@ -1,8 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Xunit;
+
+using static SyleLio.Tests.TestSupport;
 
 namespace SyleLio.Tests;
 
@@ -17,19 +18,6 @@ public class MainWindowTests
 
     private static void Click(MainWindow window, string button) =>
         window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    /// <summary>
-    /// Runs the UI thread's jobs until the condition holds, for ten seconds at most.
-    /// </summary>
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition() && waited < 10_000; waited += 20)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(condition());
-    }
 
     [AvaloniaFact]
     public void Opens_in_the_sign_in_state()
