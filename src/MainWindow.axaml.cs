@@ -39,11 +39,13 @@ public partial class MainWindow : Window
         catch (BrowserLoginException ex)
         {
             ViewModel.LoginProgress = ex.Message;
-            ViewModel.IsLoggingIn = false;
             return;
         }
+        finally
+        {
+            ViewModel.IsLoggingIn = false;
+        }
 
-        ViewModel.IsLoggingIn = false;
         ViewModel.LicenseInformation = $"Signed in as {user.Name} <{user.Email}>\nOrganization: {user.OrganizationId}";
         ViewModel.AllowLaunch = true;
         ViewModel.MainWindowStateLogin = false;
