@@ -56,10 +56,10 @@ class Portal(BaseHTTPRequestHandler):
             return self.answer(400, {"detail": "The token request is not valid."})
         with lock:
             issued = codes.pop(code, None)
-        digest = hashlib.sha256(str(verifier).encode("ascii", "replace")).digest()
-        challenge = base64.urlsafe_b64encode(digest).rstrip(b"=").decode("ascii")
         if issued is None:
             return self.answer(400, {"detail": "The sign-in code is unknown or already used."})
+        digest = hashlib.sha256(str(verifier).encode("ascii", "replace")).digest()
+        challenge = base64.urlsafe_b64encode(digest).rstrip(b"=").decode("ascii")
         if issued != (challenge, redirect_uri):
             return self.answer(400, {"detail": "The sign-in code does not match this client."})
         self.answer(200, {"name": args.name, "email": args.email, "organizationId": args.organization,
