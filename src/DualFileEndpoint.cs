@@ -77,8 +77,8 @@ public class DualFileEndpoint : IDisposable
 		var readerThread = new Thread(ReaderLoop) { IsBackground = true };
 		readerThread.Start();
 
-		// Returning true from DispatchIncoming keeps the timer running. Because the timer runs on
-		// the UI thread, MessageReceived handlers run there too.
+		// Returning true from DispatchIncoming keeps the timer running until Dispose. Because the
+		// timer runs on the UI thread, MessageReceived handlers run there too.
 		DispatcherTimer.Run(DispatchIncoming, TimeSpan.FromMilliseconds(10));
 		return true;
 	}
@@ -113,7 +113,7 @@ public class DualFileEndpoint : IDisposable
 		while (_incoming.TryDequeue(out byte[]? message))
 			MessageReceived?.Invoke(message);
 
-		return true;
+		return !_cts.IsCancellationRequested;
 	}
 
 	private void Send(byte[] payload, FileStream writer)
@@ -155,18 +155,20 @@ public class DualFileEndpoint : IDisposable
 	{
 		// Starts at 0 because the holder deleted the incoming file in TryInitialize.
 		long offset = 0;
+		FileStream? reader = null;
 
 		while (!_cts.IsCancellationRequested)
 		{
 			try
 			{
-				using var reader = new FileStream(
+				reader ??= new FileStream(
 					_incomingPath,
 					FileMode.OpenOrCreate,
 					FileAccess.Read,
 					FileShare.ReadWrite);
 
-				// The file is reopened on every poll and resumes after the last complete message.
+				// The file stays open between polls, so a later process can't delete it, and each
+				// poll resumes after the last complete message.
 				// A partly written message is read again from its header on the next poll.
 				reader.Seek(offset, SeekOrigin.Begin);
 				var header = new byte[4];
@@ -199,9 +201,12 @@ public class DualFileEndpoint : IDisposable
 			{
 				// Read failures are logged to the console.
 				Console.WriteLine($"Reader error: {ex}");
+				reader?.Dispose();
+				reader = null;
 				Thread.Sleep(50);
 			}
 		}
+		reader?.Dispose();
 	}
 
 	// Helper to ensure we always read exactly the expected count
