@@ -57,13 +57,13 @@ public class DualFileEndpoint : IDisposable
 		{
 			// At least one of the channel files could not be deleted. We
 			// assume that an instance holder exists, and ask it to show itself
-			var dummy = new FileStream(_incomingPath,
+			var incomingWriter = new FileStream(_incomingPath,
 				FileMode.Append, FileAccess.Write, FileShare.ReadWrite,
 				4096, FileOptions.WriteThrough);
 			// The Show message uses the same 4-byte length prefix as every other message, so the
 			// holder's reader frames it normally.
-			Send("Show", dummy);
-			dummy.Dispose();
+			Send("Show", incomingWriter);
+			incomingWriter.Dispose();
 			return false;
 		}
 
