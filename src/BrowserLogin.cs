@@ -190,7 +190,7 @@ public class BrowserLogin
 
 		// Prefixing a host turns the target into an absolute URI that Uri can split into path and
 		// query. A malformed target throws here, and WaitForCallbackAsync swallows the exception.
-		var callback = new Uri(new StringBuilder("http://127.0.0.1").Append(parts[1]).ToString());
+		var callback = new Uri("http://127.0.0.1" + parts[1]);
 		if (callback.AbsolutePath != "/callback")
 		{
 			await WriteResponseAsync(stream, 404, "Not Found", HtmlPage("Not found", "This page is not part of the login flow."), cancellationToken);
